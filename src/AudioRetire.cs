@@ -11,7 +11,7 @@ namespace PeakStalker
         private float started;
         private float duration;
 
-        internal static void Fade(GameObject root, float seconds, AudioClip[] owned)
+        internal static void Fade(GameObject root, float seconds, params AudioClip[] owned)
         {
             if (!root)
             {

@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using BepInEx;
+using Photon.Pun;
+using PeakStalker;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PeakStalker.Tests;
+
+/// <summary>
+/// Tests share the engine's static state, so each starts from an empty world with its own config
+/// folder, and records what the plug-in logs.
+/// </summary>
+public abstract class World : IDisposable
+{
+    readonly StringWriter log = new StringWriter();
+    readonly TextWriter console = Console.Out;
+    protected readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "peak-stalker-tests", Guid.NewGuid().ToString("N"));
+
+    protected World()
+    {
+        Engine.Reset();
+        PhotonNetwork.LeaveRoom();
+        Character.localCharacter = null;
+        Paths.ConfigPath = ConfigDir;
+        UnityEngine.Random.InitState(1);
+        Console.SetOut(log);
+    }
+
+    public void Dispose()
+    {
+        Engine.Reset();
+        PhotonNetwork.LeaveRoom();
+        Console.SetOut(console);
+    }
+
+    protected string Log => log.ToString();
+    protected string ConfigFile => Path.Combine(ConfigDir, "local.peak.stalker.cfg");
+
+    /// <summary>Writes settings before the plug-in loads, as a user editing the .cfg would.</summary>
+    protected void Settings(string text)
+    {
+        Directory.CreateDirectory(ConfigDir);
+        File.WriteAllText(ConfigFile, text);
+    }
+
+    protected static Plugin Load() => new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+}
