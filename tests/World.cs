@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using Photon.Pun;
 using PeakStalker;
@@ -48,4 +49,17 @@ public abstract class World : IDisposable
     }
 
     protected static Plugin Load() => new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+
+    /// <summary>
+    /// A hosted run on the beach with the one-time migrations marked done, so the given settings
+    /// hold; the room's unlock flag is set, as after the mirror event, unless locked.
+    /// </summary>
+    protected Scoutmaster Climb(string settings, bool locked = false, params Character[] others)
+    {
+        Settings("[General]\nV8BalanceApplied = true\nFinalBalanceApplied = true\n[Rampage]\nBalanceRevision = 1\n" + settings);
+        PhotonNetwork.CreateRoom("run");
+        if (!locked) PhotonNetwork.CurrentRoom.CustomProperties["peakStalker.mirrorUnlocked.v8"] = true;
+        Character scout = Scenes.Player("Scout", Vector3.zero, true);
+        return Scenes.Beach(new[] { scout }.Concat(others).ToArray());
+    }
 }

@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx;
 using PeakStalker;
 using UnityEngine;
@@ -42,6 +43,21 @@ switch (scene)
             seen = now;
         });
         break;
+    case "run":
+        Character host = Scenes.Airport();
+        Character friend = Scenes.Player("Friend", new Vector3(2, 0, 0), false);
+        friend.inAirport = true;
+        Load();
+        Run(.5f);
+        Input.Press(KeyCode.F8);
+        Run(3f);
+        Console.WriteLine("[Host] The run starts: the players land on the beach.");
+        Scenes.Beach(host, friend);
+        Run(80f);
+        Console.WriteLine("[Host] F7: test rampage.");
+        Input.Press(KeyCode.F7);
+        Run(20f);
+        break;
     default:
         Console.WriteLine("Unknown scene '" + scene + "'; scenes: menu, airport, run");
         return 1;
@@ -59,7 +75,8 @@ static void Run(float seconds, Action each = null)
         each?.Invoke();
         Engine.Step();
         string now = string.Join(" | ", GUI.Drawn.Distinct().Select(d => d is Texture tex ? "texture " + tex.width + "x" + tex.height : d.ToString()));
-        if (now != shown) Console.WriteLine("[Screen  " + Time.time.ToString("F1") + "s] " + (now.Length > 0 ? now : "(nothing)"));
+        // A countdown is shown when it starts and every ten seconds, not every second.
+        if (now != shown && (Regex.Replace(now, @"\d", "") != Regex.Replace(shown, @"\d", "") || now.Contains("0 seconds"))) Console.WriteLine("[Screen  " + Time.time.ToString("F1") + "s] " + (now.Length > 0 ? now : "(nothing)"));
         shown = now;
     }
 }

@@ -62,6 +62,36 @@ public static class Scenes
         return player;
     }
 
+    public static readonly Vector3 Shore = new Vector3(1000, 0, 0);
+
+    /// <summary>
+    /// Moves the players out of the airport onto the beach, as the game does when the run starts:
+    /// sand to stand on, the beach fire, a lit campfire 60 m up the shore and the native
+    /// Scoutmaster placed below the players.
+    /// </summary>
+    public static Scoutmaster Beach(params Character[] players)
+    {
+        Box("Sand", Shore + new Vector3(0, -.5f, 0), new Vector3(400, 1, 400));
+        Fire(Shore + new Vector3(0, 0, -6), Segment.Beach);
+        Fire(Shore + new Vector3(0, 0, 60), Segment.Tropics);
+        for (int i = 0; i < players.Length; i++)
+        {
+            players[i].inAirport = false;
+            players[i].transform.position = Shore + new Vector3(4 * i, 0, 0);
+        }
+        GameObject native = PhotonNetwork.InstantiateRoomObject("Character_Scoutmaster", Shore + new Vector3(0, -150, 0), Quaternion.identity);
+        return native.GetComponent<Scoutmaster>();
+    }
+
+    public static Campfire Fire(Vector3 at, Segment segment)
+    {
+        var fire = new GameObject("Campfire").AddComponent<Campfire>();
+        fire.transform.position = at;
+        fire.advanceToSegment = segment;
+        fire.Lit = true;
+        return fire;
+    }
+
     /// <summary>Walks a character toward a point for this frame.</summary>
     public static void Walk(Character c, Vector3 to)
     {
