@@ -28,7 +28,7 @@ namespace ExitGames.Client.Photon
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others, All }
 
     public class RaiseEventOptions { public ReceiverGroup Receivers; }
 
@@ -93,7 +93,7 @@ namespace Photon.Pun
             if (!InRoom) return false;
             var data = new EventData { Code = eventCode, Sender = LocalActorNr, CustomData = content };
             Sent.Add(data);
-            if (options.Receivers == ReceiverGroup.All || options.Receivers == ReceiverGroup.MasterClient && IsMasterClient) Deliver(data);
+            if (options.Receivers == ReceiverGroup.All) Deliver(data);
             return true;
         }
 

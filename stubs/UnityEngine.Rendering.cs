@@ -191,7 +191,7 @@ namespace UnityEngine
         public Matrix4x4[] bindposes = new Matrix4x4[0];
         public IndexFormat indexFormat;
         public Bounds bounds;
-        public bool isReadable { get; private set; } = true;
+        public bool isReadable => true; // meshes here stay readable
         public int vertexCount => vertices.Length;
 
         public int subMeshCount
@@ -226,9 +226,8 @@ namespace UnityEngine
         }
         public void RecalculateTangents() { } // nothing here reads tangents
 
-        // Raw buffer access for meshes that are not readable: positions as three floats a vertex
-        // in stream 0, indices as 32-bit values of all submeshes in order.
-        public void UploadMeshData(bool markNoLongerReadable) { isReadable = !markNoLongerReadable; }
+        // Raw buffer access, as for meshes that are not readable: positions as three floats a
+        // vertex in stream 0, indices as 32-bit values of all submeshes in order.
         public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attribute) => VertexAttributeFormat.Float32;
         public int GetVertexAttributeDimension(VertexAttribute attribute) => attribute == VertexAttribute.Position ? 3 : 2;
         public int GetVertexAttributeStream(VertexAttribute attribute) => 0;
@@ -315,7 +314,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Directional = 1, Point }
 
     public sealed class Light : Behaviour
     {
@@ -387,7 +386,6 @@ namespace UnityEngine
     {
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         public void SetFloat(string name, float value) { floats[name] = value; }
-        public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
     }
 
     public class Collider : Component
@@ -491,11 +489,11 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0 }
+    public enum VertexAttribute { Position, TexCoord0 }
     public enum VertexAttributeFormat { Float32 }
-    public enum AmbientMode { Skybox, Trilight, Flat = 3 }
+    public enum AmbientMode { Skybox, Flat = 3 }
     public enum ShadowCastingMode { Off, On }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 
     public struct SubMeshDescriptor
     {

@@ -61,7 +61,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -296,7 +295,7 @@ namespace UnityEngine
         internal static void Advance(float dt) { deltaTime = Math.Max(0, dt); time += dt; }
     }
 
-    public enum KeyCode { None, Return = 13, Escape = 27, Space = 32, F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, RightShift = 303, LeftShift = 304 }
+    public enum KeyCode { None, F7 = 288, F8, F9, F10, RightShift = 303, LeftShift = 304 }
 
     public static class Input
     {
@@ -481,9 +480,6 @@ namespace UnityEngine
             return new Matrix4x4(new[] { cx.x, cy.x, cz.x, pos.x, cx.y, cy.y, cz.y, pos.y, cx.z, cy.z, cz.z, pos.z, 0, 0, 0, 1f });
         }
 
-        public Vector3 MultiplyPoint3x4(Vector3 p) =>
-            new Vector3(m[0] * p.x + m[1] * p.y + m[2] * p.z + m[3], m[4] * p.x + m[5] * p.y + m[6] * p.z + m[7], m[8] * p.x + m[9] * p.y + m[10] * p.z + m[11]);
-
         /// <summary>Gauss-Jordan inverse.</summary>
         public Matrix4x4 inverse
         {
@@ -518,10 +514,6 @@ namespace UnityEngine
         public static Color black => new Color(0, 0, 0, 1);
         public static Color white => new Color(1, 1, 1, 1);
         public static Color operator *(Color c, float f) => new Color(c.r * f, c.g * f, c.b * f, c.a * f);
-        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
-        public static bool operator !=(Color x, Color y) => !(x == y);
-        public override bool Equals(object o) => o is Color c && this == c;
-        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);
