@@ -144,6 +144,7 @@ namespace UnityEngine
         internal MonoBehaviour owner;
         internal IEnumerator routine;
         internal object waiting;
+        internal int frame;
     }
 
     public sealed class WaitForEndOfFrame { }
@@ -213,17 +214,20 @@ namespace UnityEngine
     {
         internal static readonly List<Coroutine> Routines = new List<Coroutine>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        static int frame;
 
         public static void Step(float deltaTime = 1f / 30f)
         {
             Time.Advance(deltaTime);
             Input.NextFrame();
+            frame++;
             Broadcast("Update");
-            Resume(w => w == null);
+            // A null wait resumes in a later frame than the one it yielded in.
+            Resume(c => c.waiting == null && c.frame < frame);
             Broadcast("LateUpdate");
             GUI.Drawn.Clear();
             Broadcast("OnGUI");
-            Resume(w => w is WaitForEndOfFrame);
+            Resume(c => c.waiting is WaitForEndOfFrame);
         }
 
         public static void Run(float seconds, float deltaTime = 1f / 30f)
@@ -264,9 +268,9 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogError(e.InnerException); }
         }
 
-        static void Resume(Func<object, bool> ready)
+        static void Resume(Func<Coroutine, bool> ready)
         {
-            foreach (var c in Routines.Where(r => ready(r.waiting)).ToArray())
+            foreach (var c in Routines.Where(ready).ToArray())
             {
                 Routines.Remove(c);
                 if (c.owner) Advance(c);
@@ -280,6 +284,7 @@ namespace UnityEngine
             catch (Exception e) { Debug.LogError(e); return; }
             if (!more) return;
             c.waiting = c.routine.Current;
+            c.frame = frame;
             Routines.Add(c);
         }
 
