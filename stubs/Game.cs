@@ -266,7 +266,7 @@ public class MirrorCameraScript : MonoBehaviour
 public static class Rig
 {
     // Upright rest positions above the feet; Mid has no ragdoll part.
-    public static readonly Dictionary<BodypartType, Vector3> Rest = new Dictionary<BodypartType, Vector3>
+    static readonly Dictionary<BodypartType, Vector3> Rest = new Dictionary<BodypartType, Vector3>
     {
         [BodypartType.Hip] = new Vector3(0, 1f, 0), [BodypartType.Mid] = new Vector3(0, 1.18f, 0), [BodypartType.Torso] = new Vector3(0, 1.4f, 0),
         [BodypartType.Neck] = new Vector3(0, 1.55f, 0), [BodypartType.Head] = new Vector3(0, 1.7f, 0),

@@ -115,7 +115,7 @@ namespace Photon.Pun
             return instance;
         }
 
-        public static int AllocateViewID() => ++nextViewId;
+        internal static int AllocateViewID() => ++nextViewId;
 
         public static void Destroy(GameObject target)
         {

@@ -214,6 +214,7 @@ namespace UnityEngine
     {
         internal static readonly List<Coroutine> Routines = new List<Coroutine>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<Type, int> order = new Dictionary<Type, int>();
         static int frame;
 
         public static void Step(float deltaTime = 1f / 30f)
@@ -249,8 +250,15 @@ namespace UnityEngine
         static void Broadcast(string message)
         {
             var targets = GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<MonoBehaviour>()
-                .Where(b => b.enabled).OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToArray();
+                .Where(b => b.enabled).OrderBy(Order).ToArray();
             foreach (var b in targets) if (b && b.isActiveAndEnabled) Send(b, message);
+        }
+
+        static int Order(MonoBehaviour b)
+        {
+            Type type = b.GetType();
+            if (!order.TryGetValue(type, out int value)) order[type] = value = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return value;
         }
 
         internal static void Send(Component target, string message)
