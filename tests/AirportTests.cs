@@ -143,20 +143,12 @@ public class AirportTests : World
         Engine.Run(12f);
         Scoutmaster airport = plugin.AirportEnemy;
         Assert.True(airport);
-        var faults = new Harmony("tests.fault");
-        try
-        {
-            faults.Patch(AccessTools.Method(typeof(Scoutmaster), "Chase"), new HarmonyMethod(typeof(AirportTests), nameof(Throw)));
-            Engine.Run(2f);
-        }
-        finally { faults.UnpatchAll("tests.fault"); }
+        RunWhileChaseThrows(2f);
         Assert.False(airport);
         Assert.Contains("Airport pursuit failed and was removed", Log);
         Assert.True(Harmony.HasAnyPatches("local.peak.stalker"));
         Assert.True(Plugin.Instance);
     }
-
-    internal static bool Throw() => throw new InvalidOperationException("injected");
 
     [Fact]
     public void PlacementKeySavesTheAimedSpotBehindTheGate()

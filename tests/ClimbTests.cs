@@ -9,8 +9,6 @@ namespace PeakStalker.Tests;
 
 public class ClimbTests : World
 {
-    static int Count(string log, string line) => log.Split('\n').Count(l => l.Contains(line));
-
     [Fact]
     public void BeforeTheUnlockTheNativeStalkerStaysIdleAndUnclaimed()
     {
@@ -85,24 +83,24 @@ public class ClimbTests : World
         Scoutmaster native = Climb("[Pursuit]\nHeadStartSeconds = 0\n[Recovery]\nDelaySeconds = 10\nEmergencyDistance = 300\n");
         Plugin plugin = Load();
         Engine.Run(7f);
-        int relocations = Count(Log, "Requested a terrain-checked recovery");
+        int relocations = Logged("Requested a terrain-checked recovery");
 
         // Stuck out of sight for the delay.
         native.GetComponent<CharacterMovement>().enabled = false;
         native.transform.position = Scenes.Shore + new Vector3(60, 0, 0);
         Engine.Run(11f);
-        Assert.Equal(relocations + 1, Count(Log, "Requested a terrain-checked recovery"));
+        Assert.Equal(relocations + 1, Logged("Requested a terrain-checked recovery"));
         native.GetComponent<CharacterMovement>().enabled = true;
 
         // Far beyond the emergency distance, then fallen far below the lowest player.
         native.transform.position = Scenes.Shore + new Vector3(400, 0, 0);
         Engine.Run(1f);
-        Assert.Equal(1, Count(Log, "Requested emergency terrain recovery 45-65m from lowest player Scout"));
+        Assert.Equal(1, Logged("Requested emergency terrain recovery 45-65m from lowest player Scout"));
         Assert.InRange(Vector3.Distance(native.transform.position, Scenes.Shore), 40f, 66f);
         Engine.Run(5f);
         native.transform.position += Vector3.down * 130f;
         Engine.Run(1f);
-        Assert.Equal(2, Count(Log, "Requested emergency terrain recovery"));
+        Assert.Equal(2, Logged("Requested emergency terrain recovery"));
 
         // A biome change opens the transition window; a stalker left under an unloaded biome is
         // detached and reactivated.
@@ -147,7 +145,7 @@ public class ClimbTests : World
         // The test key is refused during the cooldown that follows.
         Input.Press(KeyCode.F7);
         Engine.Step();
-        Assert.Equal(1, Count(Log, "ampage started"));
+        Assert.Equal(1, Logged("ampage started"));
 
         native.transform.position = Scenes.Shore + new Vector3(0, 0, 120);
         Engine.Run(1f);
@@ -164,13 +162,7 @@ public class ClimbTests : World
         Scoutmaster native = Climb("[Pursuit]\nHeadStartSeconds = 0\n");
         Load();
         Engine.Run(7f);
-        var faults = new Harmony("tests.fault");
-        try
-        {
-            faults.Patch(AccessTools.Method(typeof(Scoutmaster), "Chase"), new HarmonyMethod(typeof(AirportTests), nameof(AirportTests.Throw)));
-            Engine.Run(1f);
-        }
-        finally { faults.UnpatchAll("tests.fault"); }
+        RunWhileChaseThrows(1f);
         Assert.Contains("Stalker disabled after an error", Log);
         Assert.Equal(10f, native.GetComponent<CharacterMovement>().movementForce);
         Assert.False(Harmony.HasAnyPatches("local.peak.stalker"));

@@ -12,7 +12,6 @@ namespace PeakStalker.Tests;
 public class PresentationTests : World
 {
     static AudioSource Source(string clip) => UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Single(s => s.clip && s.clip.name == clip);
-    static int Count(string log, string line) => log.Split('\n').Count(l => l.Contains(line));
 
     [Fact]
     public void CountdownShowsTheSecondsLeftThenTheEndForFourSeconds()
@@ -57,7 +56,7 @@ public class PresentationTests : World
         Assert.False(mouth.canPlay);
         Assert.Equal(7f, mouth.timeOffset);
         Engine.Run(3f);
-        Assert.Equal(1, Count(Log, "Bing Bong opening recording started"));
+        Assert.Equal(1, Logged("Bing Bong opening recording started"));
     }
 
     [Fact]
@@ -66,7 +65,7 @@ public class PresentationTests : World
         Scoutmaster native = Climb("[Pursuit]\nHeadStartSeconds = 0\n");
         Load();
         Engine.Run(8f);
-        Assert.Equal(1, Count(Log, "arrival cue played"));
+        Assert.Equal(1, Logged("arrival cue played"));
         AudioSource heart = Source("Supplied heartbeat ambience");
         Assert.True(heart.isPlaying);
         Assert.True(heart.volume > 0f);
@@ -78,7 +77,7 @@ public class PresentationTests : World
         Engine.Run(6f);
         Assert.Equal(0f, mat.GetFloat(Shader.PropertyToID("_Strength")));
         Assert.False(heart.isPlaying);
-        Assert.Equal(1, Count(Log, "arrival cue played"));
+        Assert.Equal(1, Logged("arrival cue played"));
     }
 
     [Fact]

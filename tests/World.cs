@@ -39,6 +39,22 @@ public abstract class World : IDisposable
     }
 
     protected string Log => log.ToString();
+    /// <summary>How many logged lines contain the text.</summary>
+    protected int Logged(string text) => Log.Split('\n').Count(l => l.Contains(text));
+
+    /// <summary>Runs frames while the game's Scoutmaster.Chase throws.</summary>
+    protected static void RunWhileChaseThrows(float seconds)
+    {
+        var faults = new HarmonyLib.Harmony("tests.fault");
+        try
+        {
+            faults.Patch(HarmonyLib.AccessTools.Method(typeof(Scoutmaster), "Chase"), new HarmonyLib.HarmonyMethod(typeof(World), nameof(Throw)));
+            Engine.Run(seconds);
+        }
+        finally { faults.UnpatchAll("tests.fault"); }
+    }
+
+    static bool Throw() => throw new InvalidOperationException("injected");
     protected string ConfigFile => Path.Combine(ConfigDir, "local.peak.stalker.cfg");
 
     /// <summary>Writes settings before the plug-in loads, as a user editing the .cfg would.</summary>
