@@ -179,10 +179,10 @@ namespace PeakStalker
             string heading = remaining > 0 ? "IT FOLLOWED YOU." : "YOUR HEAD START IS OVER.";
             string body = remaining > 0 ? "You have " + remaining + " seconds to run before it starts chasing." : "Keep moving.";
             Color previousColor = GUI.color;
-            int previousDepth = GUI.depth;
             try
             {
-                // A negative depth draws this label over other IMGUI windows.
+                // A negative depth draws this label over other IMGUI windows; Unity reads it when
+                // the callback ends, so it is not put back.
                 GUI.depth = -100;
                 float top = Screen.height * 0.17f;
                 // Drop shadow first, then the text itself.
@@ -195,9 +195,8 @@ namespace PeakStalker
             }
             finally
             {
-                // GUI colour and depth are global, so they are restored even if drawing throws.
+                // GUI colour is global, so it is restored even if drawing throws.
                 GUI.color = previousColor;
-                GUI.depth = previousDepth;
             }
         }
     }
