@@ -103,6 +103,9 @@ namespace PeakStalker {
             } catch (Exception exception) {
                 broken = true;
                 Stop();
+                // No later Update finishes the fade, so the voice is halted here.
+                if (voice)
+                    voice.Stop();
                 Debug.LogWarning("Bing Bong opening line disabled safely: " + exception.Message);
             }
         }
