@@ -255,7 +255,9 @@ internal sealed class GateEncounter
         voice.maxDistance = 50f;
         voice.dopplerLevel = 0f;
         voice.priority = 40;
-        // Each adoption creates a fresh clip; DestroyActor releases it.
+        // Each adoption creates a fresh clip; DestroyActor releases it, or the next adoption
+        // when the host destroyed the actor first.
+        if (scream) UnityEngine.Object.Destroy(scream);
         scream = HorrorAudio.Clip(HorrorAudio.Gate(), "Supplied trapped fence monster");
         nextScream = Time.unscaledTime + 1f;
     }
