@@ -57,7 +57,7 @@ namespace PeakStalker {
                     return;
                 }
                 object raw;
-                if (PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("peakStalker.headStartStart.v9", out raw) && raw is double start) {
+                if (PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(BeachWarning.StartKey, out raw) && raw is double start) {
                     double elapsed = PhotonNetwork.Time - start;
                     // Each stamp plays at most once; a stamp in the future (elapsed below zero)
                     // waits until the shared clock reaches it.

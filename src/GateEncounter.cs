@@ -224,7 +224,7 @@ internal sealed class GateEncounter
         try
         {
             GameObject g = PhotonNetwork.InstantiateRoomObject("Character_Scoutmaster", at, spawnAnchor.transform.rotation, 0,
-                new object[] { "local.peak.stalker.trapped.v8.2", encounterStarted, encounterUntil, plannedEscape, at, spawnAnchor.transform.rotation });
+                new object[] { NativeGateActor.Tag, encounterStarted, encounterUntil, plannedEscape, at, spawnAnchor.transform.rotation });
             Character c = g.GetComponent<Character>();
             if (c && c.data != null) c.data.spawnPoint = spawnAnchor.transform;
             Adopt(g);

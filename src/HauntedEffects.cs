@@ -99,7 +99,7 @@ namespace PeakStalker
             rage.maxDistance = 110f;
             rage.volume = 0f;
             rage.clip = rageClip;
-            Debug.Log("Peak Stalker 1.0.2 supplied audio ready: heartbeat=" + heartbeat.Value + ", heartbeat volume=" + volume.Value + ", arrival volume=" + cueVolume.Value + ", rampage volume=" + rageVolume.Value);
+            Debug.Log("Peak Stalker " + Plugin.Version + " supplied audio ready: heartbeat=" + heartbeat.Value + ", heartbeat volume=" + volume.Value + ", arrival volume=" + cueVolume.Value + ", rampage volume=" + rageVolume.Value);
             PhotonNetwork.AddCallbackTarget(this);
         }
 

@@ -16,7 +16,7 @@ static class HorrorAudio
         float[] source = Scream(); int length = System.Math.Min(source.Length, 110250);
         float[] o = new float[length]; System.Array.Copy(source, o, length);
         // Fade covers the last second (22050 samples) or the whole clip if shorter.
-        int fade = System.Math.Min(length, 22050);
+        int fade = System.Math.Min(length, AudioSynthesis.SampleRate);
         // Gain runs from 1 down to exactly 0 on the final sample; a one-sample clip divides by
         // zero here.
         for (int i = 0; i < fade; i++) o[length - fade + i] *= 1f - (float)i / (fade - 1);
@@ -30,7 +30,7 @@ static class HorrorAudio
         if (stream == null) throw new System.Exception("Missing supplied audio: " + name);
         using var r = new BinaryReader(stream);
         // Header must be the magic value, 22050 Hz and one channel, matching what Clip assumes.
-        if (r.ReadInt32() != 0x41534450 || r.ReadInt32() != 22050 || r.ReadInt32() != 1) throw new System.Exception("Invalid supplied audio header");
+        if (r.ReadInt32() != 0x41534450 || r.ReadInt32() != AudioSynthesis.SampleRate || r.ReadInt32() != 1) throw new System.Exception("Invalid supplied audio header");
         int count = r.ReadInt32();
         // Upper bound is 600 seconds at 22050 Hz, which limits the allocation.
         if (count <= 0 || count > 13230000) throw new System.Exception("Invalid audio length");
@@ -42,7 +42,7 @@ static class HorrorAudio
     internal static AudioClip Clip(float[] samples, string name)
     {
         // Mono, 22050 Hz, not streamed; samples must already be at that rate.
-        var clip = AudioClip.Create(name, samples.Length, 1, 22050, false);
+        var clip = AudioClip.Create(name, samples.Length, 1, AudioSynthesis.SampleRate, false);
         var set = typeof(AudioClip).GetMethod("SetData", new[] { typeof(float[]), typeof(int) });
         bool ok = (bool)set.Invoke(clip, new object[] { samples, 0 });
         // A failed upload destroys the clip so no empty clip is left behind.

@@ -40,7 +40,7 @@ public sealed class MenuVersionLabel : MonoBehaviour
         // pt font.
         float scale = Mathf.Clamp(Screen.height / 1080f, .7f, 1.5f);
         style.fontSize = Mathf.RoundToInt(18 * scale);
-        string text = "Peak Stalker v1.0.2";
+        string text = "Peak Stalker v" + Plugin.Version;
         var old = GUI.color;
         int oldDepth = GUI.depth;
         try

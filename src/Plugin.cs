@@ -12,7 +12,7 @@ using UnityEngine;
 using PhotonHashtable = ExitGames.Client.Photon.Hashtable;
 using UnityEngine.Rendering.Universal;
 namespace PeakStalker {
-[BepInPlugin("local.peak.stalker", "Peak Stalker", "1.0.2")]
+[BepInPlugin("local.peak.stalker", "Peak Stalker", Version)]
 public sealed class Plugin : BaseUnityPlugin {
     internal const string Version = "1.0.2";
     internal static Plugin Instance;

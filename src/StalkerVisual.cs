@@ -376,7 +376,7 @@ namespace PeakStalker
             // while the room's end-time property lies in the future on the shared Photon clock.
             if (PhotonNetwork.InRoom && HauntedSession.Unlocked && self && !self.inAirport && !self.gameOver &&
                 self.data != null && !self.data.dead && !self.IsGhost &&
-                PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("peakStalker.superUntil.v8", out object value) &&
+                PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(HauntedSession.SuperKey, out object value) &&
                 value is double seconds) end = seconds;
             float target = (float)(end - PhotonNetwork.Time) > 0 ? 1 : 0;
             // With photosensitivity enabled the tint peaks at 30% strength.
