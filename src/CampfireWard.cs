@@ -83,13 +83,13 @@ namespace PeakStalker {
                         goal.y = position.y;
                         return true;
                     }
-                    var out0 = away.normalized;
+                    var outward = away.normalized;
                     // The sideways step is chosen toward the travel direction, so the detour
                     // curves past the fire rather than back.
-                    var side = new Vector3(-out0.z, 0f, out0.x);
+                    var side = new Vector3(-outward.z, 0f, outward.x);
                     if (Vector3.Dot(side, line) < 0f)
                         side = -side;
-                    goal = position + side * 6f + out0 * 2f;
+                    goal = position + side * 6f + outward * 2f;
                     return true;
                 }
             }

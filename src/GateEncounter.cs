@@ -47,20 +47,20 @@ internal sealed class GateEncounter
     {
         if (!Input.GetKeyDown(markKey.Value) || !Camera.main) return false;
         Camera c = Camera.main;
-        if (!Physics.Raycast(c.transform.position, c.transform.forward, out RaycastHit h, 18f))
+        if (!Physics.Raycast(c.transform.position, c.transform.forward, out RaycastHit hit, 18f))
         { log.LogWarning("Gate placement: aim at the gate within 18m and press " + markKey.Value); return false; }
-        Vector3 out_ = h.point - c.transform.position; out_.y = 0;
+        Vector3 outward = hit.point - c.transform.position; outward.y = 0;
         // A hit straight below the camera has no horizontal direction to push the stalker behind,
         // so placement is refused.
-        if (out_.sqrMagnitude < .01f) return false; out_.Normalize();
+        if (outward.sqrMagnitude < .01f) return false; outward.Normalize();
         // The stalker is put 1.1 units past the hit point, on the far side of the fence from the
         // player.
-        Vector3 p = h.point + out_ * 1.1f;
-        if (Physics.Raycast(p + Vector3.up * 4f, Vector3.down, out RaycastHit rr, 15f) && rr.normal.y > .6f) p.y = rr.point.y;
+        Vector3 p = hit.point + outward * 1.1f;
+        if (Physics.Raycast(p + Vector3.up * 4f, Vector3.down, out RaycastHit ground, 15f) && ground.normal.y > .6f) p.y = ground.point.y;
         else p.y = Character.localCharacter.transform.position.y;
         Restore();
-        gate = h.collider.GetComponent<Renderer>();
-        position.Value = p; facing.Value = -out_; config.Save();
+        gate = hit.collider.GetComponent<Renderer>();
+        position.Value = p; facing.Value = -outward; config.Save();
         // Clearing attempted lets the host stage a new stalker at the saved spot on its next
         // probe.
         DestroyActor(); attempted = false;
@@ -77,16 +77,16 @@ internal sealed class GateEncounter
         {
             if (!gate)
             {
-                float bgd = float.MaxValue;
+                float bestDistance = float.MaxValue;
                 foreach (MeshRenderer r in UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None))
                 {
                     string rn = r.name.ToLowerInvariant();
                     float d2 = (r.bounds.ClosestPoint(p) - p).sqrMagnitude;
                     // Only renderers named like a gate or fence, taller than 0.8 units and within
                     // 4.5 units (20.25 squared) of the saved spot count.
-                    if ((rn.Contains("gate") || rn.Contains("fence")) && d2 < bgd && d2 < 20.25f && r.bounds.size.y > .8f)
+                    if ((rn.Contains("gate") || rn.Contains("fence")) && d2 < bestDistance && d2 < 20.25f && r.bounds.size.y > .8f)
                     {
-                        gate = r; bgd = d2;
+                        gate = r; bestDistance = d2;
                     }
                 }
             }
@@ -151,7 +151,7 @@ internal sealed class GateEncounter
             // A client that has no actor can still learn of the breakout through the room
             // property, but only once the plugin has its airport enemy; until then it keeps
             // checking on later frames.
-            if (!escaped && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("peakStalker.gateBreak.v8.3", out object br) && br is int bid && bid > 0 && Plugin.Instance && Plugin.Instance.AirportEnemy)
+            if (!escaped && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("peakStalker.gateBreak.v8.3", out object roomBreak) && roomBreak is int roomBreakId && roomBreakId > 0 && Plugin.Instance && Plugin.Instance.AirportEnemy)
             { escaped = true; encounterUntil = PhotonNetwork.Time + 70.0; HideGate(); }
             return;
         }
@@ -175,7 +175,7 @@ internal sealed class GateEncounter
         PhotonView av = actor.GetComponent<PhotonView>();
         // Another client may have already rolled for this view; seeing its ViewID in the attempt
         // flag prevents a second roll.
-        if (av && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("peakStalker.gateAttempt.v8.3", out object ga) && ga is int ai && ai == av.ViewID) escapeAttempted = true;
+        if (av && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("peakStalker.gateAttempt.v8.3", out object attemptValue) && attemptValue is int attemptId && attemptId == av.ViewID) escapeAttempted = true;
         // Only the host rolls, once per encounter, after eight seconds and while a living player
         // is within range.
         if (GateEscapePolicy.CanAttempt(PhotonNetwork.IsMasterClient, escapeAttempted, NearGate(actor.transform.position), age))
@@ -190,7 +190,7 @@ internal sealed class GateEncounter
                 ["peakStalker.gateBreak.v8.3"] = plannedEscape ? av.ViewID : 0
             });
         }
-        bool breakout = av && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("peakStalker.gateBreak.v8.3", out object bo) && bo is int gi && gi == av.ViewID;
+        bool breakout = av && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("peakStalker.gateBreak.v8.3", out object breakValue) && breakValue is int breakId && breakId == av.ViewID;
         // The host also acts on its own roll directly, without waiting for the room property to
         // round-trip.
         if (!escaped && (breakout || (PhotonNetwork.IsMasterClient && plannedEscape)))
@@ -243,11 +243,11 @@ internal sealed class GateEncounter
         // Only add the component when one is not already present, so adopting a trapped stalker
         // does not attach it twice.
         if (!staged) { staged = actor.AddComponent<NativeGateActor>(); staged.Initialize(log); }
-        GameObject vg = new GameObject("PeakStalker_GateVoice");
-        vg.transform.SetParent(actor.transform, false);
+        GameObject voiceObject = new GameObject("PeakStalker_GateVoice");
+        voiceObject.transform.SetParent(actor.transform, false);
         // The voice sits 2.2 units up so the sound comes from head height.
-        vg.transform.localPosition = new Vector3(0, 2.2f, 0);
-        voice = vg.AddComponent<AudioSource>();
+        voiceObject.transform.localPosition = new Vector3(0, 2.2f, 0);
+        voice = voiceObject.AddComponent<AudioSource>();
         voice.playOnAwake = false;
         voice.spatialBlend = 1f;
         voice.rolloffMode = AudioRolloffMode.Linear;
@@ -263,7 +263,7 @@ internal sealed class GateEncounter
     }
     bool Locate(out Vector3 p, out Vector3 forward)
     {
-        p = Vector3.zero; forward = Vector3.forward; Transform b = null; float bd = float.MaxValue;
+        p = Vector3.zero; forward = Vector3.forward; Transform court = null; float bestDistance = float.MaxValue;
         Vector3 c = Character.localCharacter.Center;
         foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
         {
@@ -272,20 +272,20 @@ internal sealed class GateEncounter
             float d = (t.position - c).sqrMagnitude;
             // Court markers are only considered within 150 units (22500 squared) of the local
             // character.
-            if (d < bd && d < 22500f) { b = t; bd = d; }
+            if (d < bestDistance && d < 22500f) { court = t; bestDistance = d; }
         }
-        if (!b) return false;
-        gate = null; bd = float.MaxValue;
+        if (!court) return false;
+        gate = null; bestDistance = float.MaxValue;
         foreach (MeshRenderer r in UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None))
         {
             string n = r.name.ToLowerInvariant();
             if (!n.Contains("gate") && !n.Contains("fence") && !n.Contains("barrier")) continue;
-            float d = (r.bounds.center - b.position).sqrMagnitude;
+            float d = (r.bounds.center - court.position).sqrMagnitude;
             // Fence renderers must lie within 22 units (484 squared) of the court marker.
-            if (d < bd && d < 484f) { gate = r; bd = d; }
+            if (d < bestDistance && d < 484f) { gate = r; bestDistance = d; }
         }
         if (!gate) return false;
-        Vector3 outward = gate.bounds.center - b.position; outward.y = 0;
+        Vector3 outward = gate.bounds.center - court.position; outward.y = 0;
         if (outward.sqrMagnitude < .01f) return false;
         // The outward direction snaps to the world axis across the fence's thinner side, pointing
         // away from the court.
@@ -300,7 +300,7 @@ internal sealed class GateEncounter
         p.y = gate.bounds.min.y;
         forward = -outward;
         // Ground is only accepted if the surface faces mostly up, so walls do not set the height.
-        if (Physics.Raycast(p + Vector3.up * 4f, Vector3.down, out RaycastHit gr, 15f) && gr.normal.y > .6f) p.y = gr.point.y;
+        if (Physics.Raycast(p + Vector3.up * 4f, Vector3.down, out RaycastHit ground, 15f) && ground.normal.y > .6f) p.y = ground.point.y;
         return true;
     }
     void BreakThrough()

@@ -154,9 +154,9 @@ namespace PeakStalker {
             // Places the figure behind the player, away from the mirror. If the player stands at
             // the mirror's centre, the backward facing is used instead. Scale follows head-to-hips
             // height, clamped to 0.4–1.6 and then enlarged by 1.2.
-            Vector3 away=hips-f.renderer.bounds.center;away.y=0;if(away.sqrMagnitude<.01f)away=-ch.transform.forward;away.Normalize();float ch2=Mathf.Clamp(Vector3.Distance(head,hips)/1.36f,.4f,1.6f)*1.2f;
-            Vector3 feet=hips+away*1.65f+Vector3.Cross(Vector3.up,away)*.35f-Vector3.up*(1.42f*ch2);
-            return MirrorApparition.Build(cam,feet,Quaternion.LookRotation(-away,Vector3.up),ch2,f.width,f.height);}
+            Vector3 away=hips-f.renderer.bounds.center;away.y=0;if(away.sqrMagnitude<.01f)away=-ch.transform.forward;away.Normalize();float scale=Mathf.Clamp(Vector3.Distance(head,hips)/1.36f,.4f,1.6f)*1.2f;
+            Vector3 feet=hips+away*1.65f+Vector3.Cross(Vector3.up,away)*.35f-Vector3.up*(1.42f*scale);
+            return MirrorApparition.Build(cam,feet,Quaternion.LookRotation(-away,Vector3.up),scale,f.width,f.height);}
         private void Mask(Frozen f,Camera cam){
             foreach(var ch in FindObjectsByType<Character>(FindObjectsSortMode.None)){
                 if(!ch||ch.isBot||ch.isScoutmaster||!ch.inAirport)continue;

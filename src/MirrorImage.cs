@@ -17,13 +17,13 @@ static class MirrorImage
                 // Distorted pixels sample from a horizontally displaced column.
                 float swing = shift * (float)(System.Math.Sin(y * .043) + .35 * System.Math.Sin(y * .113));
                 int sourceX = Mathf.Clamp((int)System.Math.Round(x + swing), 0, width - 1);
-                int unchanged = y * width + sourceX;
+                int sourceIndex = y * width + sourceX;
                 // A pixel counts as masked if either it or its displaced source is masked, so the
                 // mask edge wobbles too.
-                bool displaced = mask[i] || mask[unchanged];
+                bool masked = mask[i] || mask[sourceIndex];
                 // At zero progress the output is a plain copy.
                 if (progress <= 0) { output[i] = source[i]; continue; }
-                if (!displaced)
+                if (!masked)
                 {
                     Color32 original = source[i];
                     if (!decayRoom) { output[i] = original; continue; }
@@ -40,7 +40,7 @@ static class MirrorImage
                     continue;
                 }
 
-                Color32 revealed = source[unchanged];
+                Color32 revealed = source[sourceIndex];
                 // Hashing the source coordinates keeps the grain fixed to the image rather than
                 // the screen position.
                 uint hash = (uint)(sourceX * 374761393 + y * 668265263);

@@ -378,8 +378,8 @@ public sealed class Plugin : BaseUnityPlugin {
         }
         // The random switch roll happens at most once per switch interval, and any actual switch
         // also locks the new target for 5 seconds.
-        bool peak = Time.time >= nextSwitchRoll;
-        if (peak) nextSwitchRoll = Time.time + switchInterval.Value;
+        bool rollDue = Time.time >= nextSwitchRoll;
+        if (rollDue) nextSwitchRoll = Time.time + switchInterval.Value;
         Character selected = target;
         if (!ValidTarget(target) || hasAlternative && !airportPursuit && fireWard.Protects(target.Center, fireRadius.Value)) selected = nearest;
         else if (nearest && nearest != target) {
@@ -390,7 +390,7 @@ public sealed class Plugin : BaseUnityPlugin {
         // Alternatives within 125% of the current target's distance are weighted by inverse
         // squared distance, floored at 1 m². Example: players at 10 m and 12 m weigh 0.01 and
         // about 0.0069, so the nearer one is picked about 59% of the time.
-        if (selected == target && ValidTarget(target) && peak && Time.time >= targetLockedUntil) {
+        if (selected == target && ValidTarget(target) && rollDue && Time.time >= targetLockedUntil) {
             float currentDistance = Vector3.Distance(target.Center, body.Center);
             float weight = 0f;
             foreach (Character c in live) {

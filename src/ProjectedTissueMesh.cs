@@ -38,12 +38,12 @@ internal static class ProjectedTissueMesh
                     BitConverter.ToSingle(raw, p + 4), BitConverter.ToSingle(raw, p + 8));
             }
         }
-        byte[] ib = null;
+        byte[] indexBytes = null;
         if (!source.isReadable)
             using (GraphicsBuffer indices = source.GetIndexBuffer())
             {
-                ib = new byte[indices.count * indices.stride];
-                indices.GetData(ib);
+                indexBytes = new byte[indices.count * indices.stride];
+                indices.GetData(indexBytes);
             }
 
         List<Vector3> outVertices = new List<Vector3>();
@@ -64,7 +64,7 @@ internal static class ProjectedTissueMesh
                     int p = (descriptor.indexStart + i) * (thirtyTwo ? 4 : 2);
                     // Stored indices are relative to the submesh, so baseVertex is added to reach
                     // absolute vertices.
-                    src[i] = (thirtyTwo ? BitConverter.ToInt32(ib, p) : BitConverter.ToUInt16(ib, p)) + descriptor.baseVertex;
+                    src[i] = (thirtyTwo ? BitConverter.ToInt32(indexBytes, p) : BitConverter.ToUInt16(indexBytes, p)) + descriptor.baseVertex;
                 }
             }
             // Caps each submesh at 300000 indices, i.e. 100000 triangles, before vertices are

@@ -179,15 +179,15 @@ namespace PeakStalker
                         for(int i=0;i<vertexCount;i++)vertices[i]=V(b); for(int i=0;i<vertexCount;i++)normals[i]=V(b); for(int i=0;i<vertexCount;i++)uvs[i]=new Vector2(b.ReadSingle(),b.ReadSingle());
                         for(int i=0;i<vertexCount;i++){weights[i].boneIndex0=b.ReadInt32();weights[i].boneIndex1=b.ReadInt32();weights[i].boneIndex2=b.ReadInt32();weights[i].boneIndex3=b.ReadInt32();}
                         for(int i=0;i<vertexCount;i++){weights[i].weight0=b.ReadSingle();weights[i].weight1=b.ReadSingle();weights[i].weight2=b.ReadSingle();weights[i].weight3=b.ReadSingle();}
-                        var cocoonMesh = new Mesh(); meshes.Add(cocoonMesh); cocoonMesh.name="Mimic sculpt "+part; cocoonMesh.indexFormat=IndexFormat.UInt32; cocoonMesh.vertices=vertices; cocoonMesh.normals=normals; cocoonMesh.uv=uvs; cocoonMesh.boneWeights=weights; cocoonMesh.bindposes=pose;
-                        int sub=b.ReadInt32(); cocoonMesh.subMeshCount=sub; Material[] usedMaterials=new Material[sub];
+                        var mesh = new Mesh(); meshes.Add(mesh); mesh.name="Mimic sculpt "+part; mesh.indexFormat=IndexFormat.UInt32; mesh.vertices=vertices; mesh.normals=normals; mesh.uv=uvs; mesh.boneWeights=weights; mesh.bindposes=pose;
+                        int sub=b.ReadInt32(); mesh.subMeshCount=sub; Material[] usedMaterials=new Material[sub];
                         // Submesh material indices refer to the material table read above, so a
                         // material index must be less than matCount.
-                        for(int s=0;s<sub;s++){usedMaterials[s]=materials[b.ReadInt32()];int ic=b.ReadInt32();int[] tri=new int[ic];for(int i=0;i<ic;i++)tri[i]=b.ReadInt32();cocoonMesh.SetTriangles(tri,s);}
+                        for(int s=0;s<sub;s++){usedMaterials[s]=materials[b.ReadInt32()];int ic=b.ReadInt32();int[] tri=new int[ic];for(int i=0;i<ic;i++)tri[i]=b.ReadInt32();mesh.SetTriangles(tri,s);}
                         var surface=new GameObject("Mimic surface "+part); surface.transform.SetParent(root.transform,false);
                         // Bounds are fixed and large, and offscreen updating is on, so the posed
                         // model is never culled when it moves away from its own origin.
-                        var renderer=surface.AddComponent<SkinnedMeshRenderer>(); renderer.sharedMesh=cocoonMesh; renderer.sharedMaterials=usedMaterials; renderer.bones=bones; renderer.rootBone=bones[0]; renderer.updateWhenOffscreen=true; renderer.localBounds=new Bounds(Vector3.zero,Vector3.one*20);
+                        var renderer=surface.AddComponent<SkinnedMeshRenderer>(); renderer.sharedMesh=mesh; renderer.sharedMaterials=usedMaterials; renderer.bones=bones; renderer.rootBone=bones[0]; renderer.updateWhenOffscreen=true; renderer.localBounds=new Bounds(Vector3.zero,Vector3.one*20);
                     }
                 }
                 Pose(); ready = true;
