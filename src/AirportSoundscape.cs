@@ -56,7 +56,7 @@ namespace PeakStalker
             {
                 // The source fades for 2.5 seconds; the clip is handed over so it is destroyed
                 // only after the fade.
-                AudioRetire.Fade(root, 2.5f, new[] { clip });
+                AudioRetire.Fade(root, 2.5f, clip);
             }
             else if (clip)
             {

@@ -27,14 +27,14 @@ namespace PeakStalker {
         private readonly List<Frozen> frozen = new List<Frozen>();
         private ConfigEntry<bool> enabledSetting; private ConfigEntry<bool> lightsOut; private ConfigEntry<bool> roomDecay; private ConfigEntry<bool> apparition; private bool escapeRoll; private Vector3 gatePosition, gateFacing; private ConfigEntry<float> delay, changeDuration, totalDuration;
         private ConfigEntry<KeyCode> trigger, reset; private BepInEx.Logging.ManualLogSource log; private float airportAt=-1f, started, nextDraw; private bool autoDone, inAirport; private Coroutine capture;
-        public void Initialize(BepInEx.Configuration.ConfigFile config, BepInEx.Logging.ManualLogSource logger){Instance=this;log=logger;gate.Initialize(config,logger);soundscape.Initialize(config);
+        public void Initialize(ConfigFile config, BepInEx.Logging.ManualLogSource logger){Instance=this;log=logger;gate.Initialize(config,logger);soundscape.Initialize(config);
             enabledSetting=config.Bind("AirportMirror","Enabled",true,"Freeze and corrupt airport reflections once after the delay.");
             lightsOut=config.Bind("AirportMirror","LightsOut",true,"Fade airport lights and emissive fixtures to darkness during the event; restored on reset.");
             roomDecay=config.Bind("AirportMirror","RoomDecay",true,"Gradually stain and darken airport scenery and the reflected room.");
             apparition=config.Bind("AirportMirror","MonsterApparition",true,"Fade the approved stalker model into the frozen reflection behind your scout.");
-            delay=config.Bind("AirportMirror","DelaySeconds",120f,new BepInEx.Configuration.ConfigDescription("Seconds in the airport before the event.",new BepInEx.Configuration.AcceptableValueRange<float>(0,1200)));
-            changeDuration=config.Bind("AirportMirror","CorruptionSeconds",18f,new BepInEx.Configuration.ConfigDescription("Slow spread of blood and distortion across reflected players.",new BepInEx.Configuration.AcceptableValueRange<float>(3,120)));
-            totalDuration=config.Bind("AirportMirror","EventSeconds",45f,new BepInEx.Configuration.ConfigDescription("Time before the mirror restores itself.",new BepInEx.Configuration.AcceptableValueRange<float>(5,300)));
+            delay=config.Bind("AirportMirror","DelaySeconds",120f,new ConfigDescription("Seconds in the airport before the event.",new AcceptableValueRange<float>(0,1200)));
+            changeDuration=config.Bind("AirportMirror","CorruptionSeconds",18f,new ConfigDescription("Slow spread of blood and distortion across reflected players.",new AcceptableValueRange<float>(3,120)));
+            totalDuration=config.Bind("AirportMirror","EventSeconds",45f,new ConfigDescription("Time before the mirror restores itself.",new AcceptableValueRange<float>(5,300)));
             var appliedV83=config.Bind("AirportMirror","V83LengthApplied",false,"Internal one-time doubling of airport event length and entrance.");
             // Runs once per config file: the stored lengths are doubled and the flag saved so
             // later launches keep the doubled values.

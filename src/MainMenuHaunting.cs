@@ -26,7 +26,7 @@ public sealed class MainMenuHaunting : MonoBehaviour
             if(!wasMenu){wasMenu=true;nextVisit=Time.unscaledTime+20f;}
             // Later visits come every 55 to 85 seconds.
             if(Time.unscaledTime>=nextVisit){Load();appeared=Time.unscaledTime;nextVisit=appeared+UnityEngine.Random.Range(55f,85f);}
-        }catch(System.Exception ex){broken=true;Debug.LogWarning("Menu haunting disabled safely: "+ex);}
+        }catch(Exception ex){broken=true;Debug.LogWarning("Menu haunting disabled safely: "+ex);}
     }
     void Load()
     {
@@ -37,7 +37,7 @@ public sealed class MainMenuHaunting : MonoBehaviour
             byte[] bytes=new BinaryReader(s).ReadBytes((int)s.Length);
             shadow=new Texture2D(2,2,TextureFormat.RGBA32,false);
             var load=typeof(ImageConversion).GetMethod("LoadImage",new[]{typeof(Texture2D),typeof(byte[]),typeof(bool)});
-            if(!(bool)load.Invoke(null,new object[]{shadow,bytes,false}))throw new System.Exception("Menu silhouette decoding failed");
+            if(!(bool)load.Invoke(null,new object[]{shadow,bytes,false}))throw new Exception("Menu silhouette decoding failed");
         }
     }
     void OnGUI()

@@ -3,7 +3,6 @@ using BepInEx;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace PeakStalker;
 

@@ -28,7 +28,7 @@ namespace PeakStalker
         bool airportPose;
         float skinBrightness = 1.35f;
         float shadowFill = 0.045f;
-        readonly System.Collections.Generic.List<Mesh> meshes = new System.Collections.Generic.List<Mesh>();
+        readonly List<Mesh> meshes = new List<Mesh>();
         float ghostFade = 1;
         bool gateSpasm;
 
@@ -89,9 +89,8 @@ namespace PeakStalker
                     // array.
                     byte[] bytes = new byte[s.Length]; new BinaryReader(s).Read(bytes, 0, bytes.Length);
                     texture = new Texture2D(2, 2, TextureFormat.RGBA32, true); texture.wrapMode = TextureWrapMode.Repeat;
-                    // LoadImage is found by reflection, probably so the code binds to the
-                    // three-argument overload at run time; it returns false on undecodable data,
-                    // which aborts attachment.
+                    // LoadImage is found by reflection, binding the three-argument overload at run
+                    // time; it returns false on undecodable data, which aborts attachment.
                     var load = typeof(ImageConversion).GetMethod("LoadImage", new[] { typeof(Texture2D), typeof(byte[]), typeof(bool) });
                     if (!(bool)load.Invoke(null, new object[] { texture, bytes, false })) throw new Exception("Skin decoding failed");
                 }
@@ -204,7 +203,7 @@ namespace PeakStalker
         static Vector3 V(BinaryReader r) { return new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
         Vector3 Part(int i)
         {
-            var type = (BodypartType)System.Enum.Parse(typeof(BodypartType), names[i]);
+            var type = (BodypartType)Enum.Parse(typeof(BodypartType), names[i]);
             Bodypart part;
             if (character.refs.ragdoll.partDict.TryGetValue(type, out part) && part != null) return part.transform.position;
             // "Mid" has no ragdoll part of its own, so it is placed 44% of the way from part 0 to

@@ -562,9 +562,3 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
 }
-
-namespace UnityEngine.SceneManagement
-{
-    /// <summary>One scene here; the namespace is imported by the plug-in but nothing in it is called.</summary>
-    public static class SceneManager { }
-}
